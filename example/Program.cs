@@ -14,7 +14,6 @@ using UnityEngine;
 
 internal sealed class Host
 {
-    internal readonly string Name;
     internal readonly ZNet Net;
     internal readonly ZDOMan Zdos;
     internal readonly ZNetScene Scene = new ZNetScene();
@@ -23,9 +22,8 @@ internal sealed class Host
     internal readonly Terminal Terminal = new Terminal();
     internal readonly GameObject Plugin = new GameObject("ServerManager");
 
-    internal Host(string name, long session, bool server, World world)
+    internal Host(long session, bool server, World world)
     {
-        Name = name;
         Net = new ZNet(server, World.WorldUid);
         Zdos = new ZDOMan(session);
         Scene.m_prefabs.Add(world.Tomb.name, world.Tomb);
@@ -65,7 +63,7 @@ internal sealed class World
         Tomb.AddComponent<TombStone>();
         Tomb.AddComponent<Container>();
         PlayerPrefab.AddComponent<Player>().m_tombstone = Tomb;
-        Server = new Host("Server", 1L, true, this);
+        Server = new Host(1L, true, this);
         Bob = Join("Bob", 2L, BobId, new Vector3(0f, Ground, 0f), 0f);
         Cara = Join("Cara", 3L, CaraId, new Vector3(50f, Ground + 1f, -20f), 90f);
         Server.Net.m_adminList.Add("bob.local");
@@ -91,7 +89,7 @@ internal sealed class World
 
     Host Join(string name, long session, long playerId, Vector3 position, float yaw)
     {
-        Host client = new Host(name, session, false, this);
+        Host client = new Host(session, false, this);
         ZRpc atServer = new ZRpc(null, name.ToLowerInvariant() + ".local");
         client.Net.m_serverRPC = new ZRpc(atServer, "server.local");
         ZDO character = Add(PlayerPrefab.name, position, session);
