@@ -444,7 +444,7 @@ namespace ServerManager
                 string result = Apply(grave, dest, false);
                 // The revision is read after Apply, so Tick can wait until the server's copy
                 // reaches it.
-                revision = (long)grave.DataRevision;
+                revision = grave.DataRevision;
                 return new ServerManagerCommandResult(result == "grave_applied",
                     result, "", "", null);
             }
