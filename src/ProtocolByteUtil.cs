@@ -10,7 +10,7 @@ namespace ServerManager
     {
         internal static bool FixedTimeEquals(byte[] a, byte[] b)
         {
-            return a != null && b != null && a.Length == b.Length &&
+            return a != null && b != null &&
                 CryptographicOperations.FixedTimeEquals(a, b);
         }
     }
